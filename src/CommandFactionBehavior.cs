@@ -83,7 +83,7 @@ namespace CommandFactionParties
 
         public override void RegisterEvents()
         {
-            CampaignEvents.OnSessionLaunchedEvent.AddNonSerializedListener((object)this, new Action<CampaignGameStarter>(this.AddCommandOptions));
+            CampaignEvents.OnSessionLaunchedEvent.AddNonSerializedListener(this, this.AddCommandOptions);
             CampaignEvents.TickEvent.AddNonSerializedListener(this, (ticker) =>
             {
                 if (this.garrisonParties.Count > 0)
@@ -188,7 +188,7 @@ namespace CommandFactionParties
                                         MethodInfo method = typeof(MobileParty).GetMethod("SetAiBehavior", BindingFlags.NonPublic | BindingFlags.Instance);
                                         object[] parameters = new object[] {
                                             AiBehavior.AssaultSettlement,
-                                            (object)settlement.Party,
+                                            settlement.Party,
                                             settlement.GatePosition
                                         };
 
@@ -204,8 +204,7 @@ namespace CommandFactionParties
                                 // not already in it. The entry is dropped after one attempt either
                                 // way.
                                 Army army = mobileParty.Army;
-                                MobileParty partyBelongedTo = hero.PartyBelongedTo;
-                                if (army == null || army != partyBelongedTo.Army)
+                                if (army == null || army != hero.PartyBelongedTo.Army)
                                 {
                                     this.JoinArmy(hero, mobileParty.LeaderHero);
                                 }
@@ -280,7 +279,7 @@ namespace CommandFactionParties
                         var hero = Hero.OneToOneConversationHero;
                         var party = hero.PartyBelongedTo;
                         return
-                            hero.GovernorOf == (Town) null &&
+                            hero.GovernorOf == null &&
                             party != null &&
                             party.LeaderHero == hero &&
                             Hero.MainHero.Clan.Influence > HeroHelper.CalculateInfluenceCost(Hero.OneToOneConversationHero, InfluenceCostType.Garrison) &&
@@ -434,7 +433,7 @@ namespace CommandFactionParties
                         var hero = Hero.OneToOneConversationHero;
                         var party = hero.PartyBelongedTo;
                         return
-                            hero.GovernorOf == (Town)null &&
+                            hero.GovernorOf == null &&
                             party != null &&
                             party.LeaderHero == hero &&
                             Hero.MainHero.Clan.Influence > HeroHelper.CalculateInfluenceCost(Hero.OneToOneConversationHero, InfluenceCostType.Garrison) &&
