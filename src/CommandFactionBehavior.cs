@@ -593,16 +593,16 @@ namespace CommandFactionParties
                             null,
                             () =>
                             {
-                            Hero obsh = Hero.OneToOneConversationHero;
-                                MobileParty obspbt = obsh.PartyBelongedTo;
-                                Army a = obspbt.Army;
+                            Hero hero = Hero.OneToOneConversationHero;
+                                MobileParty party = hero.PartyBelongedTo;
+                                Army a = party.Army;
 
-                                // makeArmy0 means the hero has no army. makeArmy1 means he has
-                                // none or is in someone else's, so a new army he leads is created.
-                                bool makeArmy0 = a == null;
-                                bool makeArmy1 = a == null || a.LeaderParty != obspbt;
+                                // A new army he leads is made when he has none or is in someone
+                                // else's.
+                                bool hasNoArmy = a == null;
+                                bool makeArmy = a == null || a.LeaderParty != party;
 
-                            if (makeArmy1)
+                            if (makeArmy)
                             {
                                 // Mercenaries and clans without a kingdom cannot use the kingdom's
                                 // army creation, so the army is built directly.
@@ -618,23 +618,23 @@ namespace CommandFactionParties
 
                             // The hero left an army led by someone else; that army's parties get
                             // their AI back before he forms his own.
-                            if (!makeArmy0 && makeArmy1)
+                            if (!hasNoArmy && makeArmy)
                             {
                                 foreach (MobileParty mobileParty in a.Parties)
                                 {
                                     mobileParty.EnableAi();
                                 }
-                                obspbt.EnableAi();
+                                party.EnableAi();
                             }
 
-                            SetPartyAiAction.GetActionForBesiegingSettlement(obspbt, t.Settlement);
-                            obspbt.EnableAi();
+                            SetPartyAiAction.GetActionForBesiegingSettlement(party, t.Settlement);
+                            party.EnableAi();
                             PlayerEncounter.LeaveEncounter = true;
 
                             // Charges the accumulated cost of the leader and every called party,
                             // then clears the per-conversation counter.
                             Hero.MainHero.Clan.Influence -= totalCost;
-                            MessageHelper.DisplayMessage("Asking " + obsh.Name?.ToLower() + " to form an army cost you " + totalCost + " influence.", Colors.Yellow);
+                            MessageHelper.DisplayMessage("Asking " + hero.Name?.ToLower() + " to form an army cost you " + totalCost + " influence.", Colors.Yellow);
 
                             ReloadDisplayIndices(ref displayIndicesSiegeTowns, (x) => x.MapFaction.IsAtWarWith(Hero.MainHero.MapFaction), towns);
                             partiesAddedToSiege = 0;
